@@ -31,6 +31,59 @@ namespace ElveRix
         private static bool Persist_Set = false;
         private static bool AutoUpdate_Set = false;
 
+        [STAThread]
+        static void Main()
+        {
+            Get_Parameters();
+
+            if (Declarations.Install_Mode)
+            {
+                if (!IsAdmin()) { Self_Elevate(); }
+                Set_Parameters();
+                Set_Reg_Permissions();
+                Declarations.LogFile.WriteLog("Install: system task " + Dialog_Schedule.TaskSchedule_System_Agent_Define() + ", user task " + Dialog_Schedule.TaskSchedule_User_Agent_Define() + ", started " + Dialog_Schedule.TaskSchedule_System_Agent_Start());
+            }
+            else if (Declarations.UnInstall_Mode)
+            {
+                if (!IsAdmin()) { Self_Elevate(); }
+                Dialog_Schedule.TaskSchedule_System_Agent_Stop();
+                Dialog_Schedule.TaskSchedule_User_Agent_Stop();
+                Declarations.LogFile.WriteLog("UnInstall: system task " + Dialog_Schedule.TaskSchedule_System_Agent_Delete() + ", user task " + Dialog_Schedule.TaskSchedule_User_Agent_Delete());
+                Clear_Data();
+            }
+            else if (Is_LocalSystem())
+            {
+                System_Agent();
+            }
+            else
+            {
+                while (Protected_Foreground_Applications_Running())
+                    System.Threading.Thread.Sleep(Declarations.Protected_Seconds * 1000);
+                System.Windows.Forms.Application.Run(MyProject.Forms.Form_Restart);
+            }
+        }
+
+        // Runs as SYSTEM: every Wait_Minutes, starts the user task's dialog when a restart is due
+        // and nothing protected stands in the way.
+        public static void System_Agent()
+        {
+            Declarations.LogFile.WriteLog("SOLMEREN-Restart system agent started");
+            Clear_Data();
+            if (Declarations.AutoUpdate) { Update.CheckForUpdates(); }
+
+            while (true)
+            {
+                // Stopwatch counts from the machine's start and, unlike TickCount, doesn't wrap after 24 days.
+                Declarations.UpTime_Minutes = (int)(Stopwatch.GetTimestamp() / Stopwatch.Frequency / 60);
+                bool due = Declarations.UpTime_Minutes >= Declarations.Uptime_Max_Minutes || Pending_Reboot() || Get_Reboot_Now_Flag() || Get_Reboot_Soon_Flag();
+                bool start = due && !Protected_Programs_Running() && !Protected_Users_ON() && Get_Dialog_Time().AddMinutes(Declarations.Postpone_Minutes) <= DateTime.Now;
+                Declarations.LogFile.WriteLog("SOLMEREN-Restart system uptime " + Declarations.UpTime_Minutes.ToString() + " minutes, restart due " + due.ToString() + ", dialog " + start.ToString());
+                if (start) { Dialog_Schedule.TaskSchedule_User_Agent_Start(); }
+
+                System.Threading.Thread.Sleep(Declarations.Wait_Minutes * 60000);
+            }
+        }
+
         public static void Get_Parameters()
         {
             Declarations.Protected_Programs.Clear();
@@ -69,12 +122,12 @@ namespace ElveRix
                 }
                 else if (arg == "/?" || arg == "/Help".ToUpper())
                 {
-                    ElveRix.My.MyProject.Forms.Form_Help.Show();
+                    ElveRix.My.MyProject.Forms.Form_Help.ShowDialog();
                     Environment.Exit(0);
                 }
                 else
                 {
-                    ElveRix.My.MyProject.Forms.Form_Help.Show();
+                    ElveRix.My.MyProject.Forms.Form_Help.ShowDialog();
                     Environment.Exit(0);
                 }
             }
@@ -222,7 +275,7 @@ namespace ElveRix
             try
             {
                 Registry.SetValue(Key_Restart + @"\Parameters", "ProtectedPrograms", string.Join(";", Declarations.Protected_Programs.Cast<string>()), RegistryValueKind.String);
-                Registry.SetValue(Key_Restart + @"\Parameters", "ProtectedForegroundPrograms", string.Join(";", Declarations.Protected_ForeGround_Programs.Cast<string>()), RegistryValueKind.String);
+                Registry.SetValue(Key_Restart + @"\Parameters", "ProtectedForeGroundPrograms", string.Join(";", Declarations.Protected_ForeGround_Programs.Cast<string>()), RegistryValueKind.String);
                 Registry.SetValue(Key_Restart + @"\Parameters", "ProtectedUsers", string.Join(";", Declarations.Protected_Users.Cast<string>()), RegistryValueKind.String);
 
                 Registry.SetValue(Key_Restart + @"\Parameters", "Protected_Seconds", Declarations.Protected_Seconds, RegistryValueKind.DWord);
@@ -289,11 +342,11 @@ namespace ElveRix
             if (!Information.IsNothing(sw))
             {
                 sw.DeleteValue("RF", false);
-                sw.DeleteValue("REBOOT NOW", false);
-                sw.DeleteValue("REBOOT SOON", false);
+                sw.DeleteValue("Reboot Now", false);
+                sw.DeleteValue("Reboot Soon", false);
                 sw.DeleteValue("Dialog Time", false);
                 sw.DeleteValue("Postpone Until", false);
-                sw.DeleteValue("Postpone Count", false);
+                sw.DeleteValue("PostPone Count", false);
                 sw.Close();
             }
         }
@@ -509,7 +562,7 @@ namespace ElveRix
             Declarations.LogFile.WriteLog("SOLMEREN-Restart Foreground program \"" + pn + "\"");
 
             foreach (string procList in Declarations.Protected_ForeGround_Programs)
-                if (pn.Contains(procList))
+                if (procList != "" && pn.ToUpper().Contains(procList))
                 {
                     Declarations.LogFile.WriteLog("SOLMEREN-Restart system Protected Foreground program \"" + pn + "\"");
                     Ret = true;
