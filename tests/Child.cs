@@ -15,6 +15,8 @@ namespace ElveRix.Tests
     /// </summary>
     sealed class Child : IDisposable
     {
+        // as the Task Scheduler stand-in runs a SYSTEM task
+        const string System_Account = "--reuid=18 --regid=0 --keep-groups --inh-caps=+setuid,+setgid,+dac_override --ambient-caps=+setuid,+setgid,+dac_override";
         public const string Key = @"LocalMachine\software\solmeren-deploy\solmeren-restart";
         public static readonly string Stubs = Find_Stubs();
 
@@ -41,7 +43,7 @@ namespace ElveRix.Tests
         {
             string file = Path.Combine(Program, "SOLMEREN-Restart.exe");
             var info = asSystem
-                ? new ProcessStartInfo("setpriv", "--euid=18 --inh-caps=+dac_override --ambient-caps=+dac_override mono \"" + file + "\" " + args)
+                ? new ProcessStartInfo("setpriv", System_Account + " mono \"" + file + "\" " + args)
                 : new ProcessStartInfo("mono", "\"" + file + "\" " + args);
             info.UseShellExecute = false;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");

@@ -30,7 +30,7 @@ namespace ElveRix.Tests
 
                 Assert.True(Child.WaitFor(() => child.Log.Contains("restart due True, dialog True")), child.Log);
                 Assert.Contains("SOLMEREN-Restart system agent started", child.Log);
-                Assert.Matches(@"^Uid:\t0\t18\t", Ids(int.Parse(File.ReadAllText(Path.Combine(child.Tasks, System_Task + ".pid")))));
+                Assert.Matches(@"^Uid:\t18\t18\t", Ids(int.Parse(File.ReadAllText(Path.Combine(child.Tasks, System_Task + ".pid")))));
                 Assert.True(Child.WaitFor(() => File.Exists(Path.Combine(child.Tasks, User_Task + ".pid"))));
                 Assert.Matches(@"^Uid:\t0\t0\t", Ids(int.Parse(File.ReadAllText(Path.Combine(child.Tasks, User_Task + ".pid")))));
             }

@@ -1,14 +1,14 @@
 // STAND-IN for the Windows Task Scheduler library (NuGet "TaskScheduler", namespace
 // Microsoft.Win32.TaskScheduler), which cannot connect on Linux. It holds only the members that
 // Dialog_Schedule calls. Each registered task's XML is kept in a folder ($TASK_SCHEDULER_PATH, else
-// /var/lib/task-scheduler); Run starts the task's Exec command under Mono as the task's principal
-// (SYSTEM as the local account "NT AUTHORITY\SYSTEM", which may write any file as SYSTEM may on
-// Windows; any other as the real user); Stop ends it.
+// /var/lib/task-scheduler); Run starts the task's Exec command under Mono as the task's principal:
+// SYSTEM as the local account "NT AUTHORITY\SYSTEM", with the rights SYSTEM has on Windows to write
+// any file and to start a process as another user; any other as the user who registered the task.
+// Stop ends what Run started.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
 namespace Microsoft.Win32.TaskScheduler
@@ -58,9 +58,6 @@ namespace Microsoft.Win32.TaskScheduler
 
     public class Task
     {
-        [DllImport("libc")] static extern uint getuid();
-        [DllImport("libc")] static extern uint getgid();
-
         private readonly string name;
         internal Task(string name) { this.name = name; }
         private string PidFile => Path.Combine(TaskService.Folder, name + ".pid");
@@ -75,11 +72,19 @@ namespace Microsoft.Win32.TaskScheduler
             string file = Directory.GetFiles(Path.GetDirectoryName(command))
                 .FirstOrDefault(f => string.Equals(Path.GetFileName(f), Path.GetFileName(command), StringComparison.OrdinalIgnoreCase)) ?? command;
             string account = Get("UserId") == "S-1-5-18"
-                ? "--euid=" + File.ReadLines("/etc/passwd").First(l => l.StartsWith("NT AUTHORITY\\SYSTEM:")).Split(':')[2] + " --inh-caps=+dac_override --ambient-caps=+dac_override"
-                : "--reuid=" + getuid() + " --regid=" + getgid() + " --keep-groups";
+                ? "--reuid=" + File.ReadLines("/etc/passwd").First(l => l.StartsWith("NT AUTHORITY\\SYSTEM:")).Split(':')[2] + " --regid=0 --keep-groups"
+                  + " --inh-caps=+setuid,+setgid,+dac_override --ambient-caps=+setuid,+setgid,+dac_override"
+                : "--reuid=" + Owner("%u") + " --regid=" + Owner("%g") + " --keep-groups";
 
             Process process = Process.Start(new ProcessStartInfo("setpriv", account + " mono \"" + file + "\" " + Get("Arguments")) { UseShellExecute = false });
             File.WriteAllText(PidFile, process.Id.ToString());
+        }
+
+        // the user or group id of the one who registered the task
+        private string Owner(string format)
+        {
+            Process stat = Process.Start(new ProcessStartInfo("stat", "-c " + format + " \"" + Path.Combine(TaskService.Folder, name + ".xml") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            return stat.StandardOutput.ReadToEnd().Trim();
         }
 
         public void Stop()
