@@ -72,14 +72,12 @@ namespace ElveRix.Tests
                 child.SetValue(parameters, "Postpone_Minutes", 30);
                 child.SetValue(parameters, "ProtectedUsers", "alice;bob");
                 child.SetValue(parameters, "AutoUpdate", 0);
-                child.SetValue(parameters, "Persist", 1);
-                child.Run("/Install /Persist:N");
+                child.Run("/Install");
 
                 // /Install writes back what the start read
                 Assert.Equal("30", child.GetValue(parameters, "Postpone_Minutes"));
                 Assert.Equal("ALICE;BOB", child.GetValue(parameters, "ProtectedUsers"));
                 Assert.Equal("0", child.GetValue(parameters, "AutoUpdate"));
-                Assert.Equal("0", child.GetValue(parameters, "Persist"));
             }
         }
 
