@@ -34,8 +34,8 @@ namespace ElveRix
 
                     // The resource name is the default namespace plus the file name. Renaming
                     // either one makes this lookup fail, and the error is caught below.
-                    Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ElveRix.System_Schedule.xml");
-                    template = new System.IO.StreamReader(stream).ReadToEnd();
+                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ElveRix.System_Schedule.xml"))
+                        template = new System.IO.StreamReader(stream).ReadToEnd();
 
                     String args = "";
 
@@ -77,8 +77,8 @@ namespace ElveRix
                     TaskDefinition td = service.NewTask();
                     String template = "";
 
-                    Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ElveRix.User_Schedule.xml");
-                    template = new System.IO.StreamReader(stream).ReadToEnd();
+                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("ElveRix.User_Schedule.xml"))
+                        template = new System.IO.StreamReader(stream).ReadToEnd();
 
                     String args = "";
 

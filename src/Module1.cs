@@ -263,9 +263,9 @@ namespace ElveRix
 
             try
             {
-                Registry.LocalMachine.CreateSubKey(SubKey_Restart);
-                Registry.LocalMachine.CreateSubKey(SubKey_Restart + @"\Parameters");
-                Registry.LocalMachine.CreateSubKey(SubKey_Restart + @"\Status");
+                Registry.LocalMachine.CreateSubKey(SubKey_Restart).Close();
+                Registry.LocalMachine.CreateSubKey(SubKey_Restart + @"\Parameters").Close();
+                Registry.LocalMachine.CreateSubKey(SubKey_Restart + @"\Status").Close();
             }
             catch (Exception ex)
             {
@@ -355,7 +355,7 @@ namespace ElveRix
         {
             DateTime epoch = new DateTime(1601, 1, 1);
             long epochTicks = epoch.Ticks;
-            return System.Convert.ToInt64(System.Math.Round(((dateTime.Ticks - epochTicks) / 10000.0d)));
+            return dateTime.ToUniversalTime().Ticks - epochTicks;
         }
         public static DateTime FileTimeToDateTime(long fileTime)
         {
@@ -438,7 +438,7 @@ namespace ElveRix
             try
             {
                 if (Reboot == "")
-                    Reboot = Conversions.ToString(MyProject.Computer.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing", "RebootPending", ""));
+                    Reboot = Conversions.ToString(MyProject.Computer.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing", "RebootPending", "") ?? "");
 
                 if (Reboot == "")
                 {
@@ -450,10 +450,10 @@ namespace ElveRix
                 }
 
                 if (Reboot == "")
-                    Reboot = Conversions.ToString(MyProject.Computer.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Updates", "UpdateExeVolatile", ""));
+                    Reboot = Conversions.ToString(MyProject.Computer.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Updates", "UpdateExeVolatile", "") ?? "");
 
                 if (Reboot == "")
-                    Reboot = Conversions.ToString(MyProject.Computer.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Session Manager", "SystemUpdateOnBoot", ""));
+                    Reboot = Conversions.ToString(MyProject.Computer.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Session Manager", "SystemUpdateOnBoot", "") ?? "");
 
                 if (Reboot == "")
                     Reboot = TOOLS.Get_Reg_Val(TOOLS.Get_Reg_Handle(HKEY_LOCAL_MACHINE, @"Software\Microsoft\Windows\CurrentVersion\Component Based Servicing", KEY_READ, true), "RebootPending");

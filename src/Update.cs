@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -66,6 +67,8 @@ namespace ElveRix
                         Declarations.LogFile.WriteLog("AutoUpdate enabled - Downloading ");
 
                         string tempFilePath = Path.Combine(UpdateDirectory, "Update.zip");
+                        // A failed update leaves its files here, and extracting over them fails
+                        if (Directory.Exists(UpdateDirectory)) { Directory.Delete(UpdateDirectory, true); }
                         if (!Directory.Exists(Path.GetDirectoryName(tempFilePath)))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(tempFilePath));
@@ -84,9 +87,11 @@ namespace ElveRix
                                     }
                                 }
                                 Declarations.LogFile.WriteLog("New version downloaded - Installing");
-                                ExtractUpdate(tempFilePath);                                
-                                Declarations.LogFile.WriteLog("New version installed - Restarting application.");
-                                RestartApplication();         
+                                if (ExtractUpdate(tempFilePath))
+                                {
+                                    Declarations.LogFile.WriteLog("New version installed - Restarting application.");
+                                    RestartApplication();
+                                }
                             }
                             else
                             {
@@ -104,8 +109,9 @@ namespace ElveRix
             Declarations.LogFile.WriteLog("Check for updates finished: ");
             return false;
         }
-        private static void ExtractUpdate(string updateFileName)
+        private static bool ExtractUpdate(string updateFileName)
         {
+            var movedFiles = new List<string>();
             try
             {
                 // Extract update.zip to update folder
@@ -127,14 +133,16 @@ namespace ElveRix
                             File.Delete(existingBackupFile);
                         }
                         File.Move(existingFile, existingBackupFile);
+                        movedFiles.Add(existingFile);
                     }
                 }
 
-                // Copy all files from temp update folder to SOLMEREN Restart folder
+                // Copy all files but the downloaded zip from temp update folder to SOLMEREN Restart folder
                 var updateFiles = Directory.GetFiles(UpdateDirectory);
                 for (int i = 0; i < updateFiles.Length; i++)
                 {
                     var updateFile = updateFiles[i];
+                    if (updateFile == updateFileName) { continue; }
                     var destinationFile = Path.Combine(System.Windows.Forms.Application.StartupPath, Path.GetFileName(updateFile));
                     File.Copy(updateFile, destinationFile, true);
                 }
@@ -161,10 +169,15 @@ namespace ElveRix
                 }
 
                 Directory.Delete(UpdateDirectory, true);
+                return true;
             }
             catch (Exception ex)
             {
+                // Put the old files back, so that the program folder stays whole
+                foreach (var existingFile in movedFiles)
+                    File.Copy(existingFile + ".old", existingFile, true);
                 Declarations.LogFile.WriteLog("Error extracting update: " + ex.Message);
+                return false;
             }
         }
         private static void RestartApplication()

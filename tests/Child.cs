@@ -49,6 +49,7 @@ namespace ElveRix.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
             info.EnvironmentVariables["TASK_SCHEDULER_PATH"] = Tasks;
             info.EnvironmentVariables["SHUTDOWN_RECORD"] = Path.Combine(Folder, "shutdown.txt");
+            info.EnvironmentVariables["TMPDIR"] = Folder;
             Process process = Process.Start(info);
             Started.Add(process);
             return process;
