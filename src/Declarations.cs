@@ -1,11 +1,4 @@
-using Microsoft.Win32.TaskScheduler;
-using System;
 using System.Collections.Specialized;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Windows.Forms;
-using static System.Collections.Specialized.BitVector32;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement.Window;
 namespace ElveRix
 {
     /// <summary>

@@ -1,15 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Diagnostics;
-using System.IO;
 using Microsoft.Win32;
-using System.Runtime.CompilerServices;
-using System.Windows.Forms;
-using ElveRix;
 using ElveRix.My;
 using System.Security.Principal;
 using System.Collections.Specialized;

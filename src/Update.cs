@@ -6,11 +6,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using ElveRix;
-using Microsoft.VisualBasic;
 
 namespace ElveRix
 {
