@@ -17,8 +17,8 @@ namespace ElveRix
         /// Both names serve as the task name when registering and, with a leading backslash, as the
         /// path when looking a task up. Changing one name here changes both uses together.
         /// </summary>
-        static string User_TrayName = "SOLMEREN-Restart Dialog";
-        static string System_TrayName = "SOLMEREN-Restart";
+        static string User_TaskName = "SOLMEREN-Restart Dialog";
+        static string System_TaskName = "SOLMEREN-Restart";
 
         // Executable Entry to create a System Agent to start SOLMEREN-Restart at boot time.
         public static bool TaskSchedule_System_Agent_Define()
@@ -44,7 +44,7 @@ namespace ElveRix
                     template = template.Replace("$$Parameters$$", args);
                     // The path is quoted so that a startup folder containing spaces stays a single
                     // argument.
-                    template = template.Replace("$$Path$$", "\"" + Application.StartupPath.ToString() + "\\SOLMEREN-Restart.Exe\"");
+                    template = template.Replace("$$Path$$", "\"" + Application.StartupPath + "\\SOLMEREN-Restart.Exe\"");
 
 
                     // XmlText replaces the whole definition, so triggers, the account and other
@@ -52,7 +52,7 @@ namespace ElveRix
                     td.XmlText = template;
                     // Registering again under the same name updates the existing task instead of
                     // adding a second one.
-                    service.RootFolder.RegisterTaskDefinition(System_TrayName, td);
+                    service.RootFolder.RegisterTaskDefinition(System_TaskName, td);
                 }
             }
             catch (Exception ex)
@@ -83,10 +83,10 @@ namespace ElveRix
                     String args = "";
 
                     template = template.Replace("$$Parameters$$", args);
-                    template = template.Replace("$$Path$$", "\"" + Application.StartupPath.ToString() + "\\SOLMEREN-Restart.Exe\"");
+                    template = template.Replace("$$Path$$", "\"" + Application.StartupPath + "\\SOLMEREN-Restart.Exe\"");
 
                     td.XmlText = template;
-                    service.RootFolder.RegisterTaskDefinition(User_TrayName, td);
+                    service.RootFolder.RegisterTaskDefinition(User_TaskName, td);
                 }
             }
             catch (Exception ex)
@@ -108,7 +108,7 @@ namespace ElveRix
                 {
                     // The true argument makes a missing task throw, so deleting a task that does
                     // not exist returns false.
-                    service.RootFolder.DeleteTask(System_TrayName, true);
+                    service.RootFolder.DeleteTask(System_TaskName, true);
                 }
             }
             catch (Exception ex)
@@ -127,7 +127,7 @@ namespace ElveRix
             {
                 using (TaskService service = new TaskService())
                 {
-                    service.RootFolder.DeleteTask(User_TrayName, true);
+                    service.RootFolder.DeleteTask(User_TaskName, true);
                 }
             }
             catch (Exception ex)
@@ -148,7 +148,7 @@ namespace ElveRix
                 {
                     // GetTask returns null when no task has this path. Run then throws, and the
                     // method returns false.
-                    service.GetTask("\\" + System_TrayName).Run();
+                    service.GetTask("\\" + System_TaskName).Run();
                 }
             }
             catch (Exception ex)
@@ -167,7 +167,7 @@ namespace ElveRix
             {
                 using (TaskService service = new TaskService())
                 {
-                    service.GetTask("\\" + User_TrayName).Run();
+                    service.GetTask("\\" + User_TaskName).Run();
                 }
             }
             catch (Exception ex)
@@ -186,7 +186,7 @@ namespace ElveRix
                 using (TaskService service = new TaskService())
                 {
                     // Stop ends the running instances of the task but leaves it registered.
-                    service.GetTask("\\" + System_TrayName).Stop();
+                    service.GetTask("\\" + System_TaskName).Stop();
                 }
             }
             catch (Exception ex)
@@ -205,7 +205,7 @@ namespace ElveRix
             {
                 using (TaskService service = new TaskService())
                 {
-                    service.GetTask("\\" + User_TrayName).Stop();
+                    service.GetTask("\\" + User_TaskName).Stop();
                 }
             }
             catch (Exception ex)
