@@ -15,7 +15,7 @@ namespace ElveRix
     {
         private static string UpdateDirectory = Path.Combine(Path.GetTempPath(), "ElveRix_Update_Temp");
 
-        public static bool AcceptAllCertifications(object sender, X509Certificate certification, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
@@ -43,7 +43,7 @@ namespace ElveRix
                 client.Headers.Add("KeyCode", Declarations.License_KeyCode);
 
                 // Validate SSL certificates.
-                ServicePointManager.ServerCertificateValidationCallback = AcceptAllCertifications;
+                ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 var updateResponse = client.UploadString(
