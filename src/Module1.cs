@@ -190,10 +190,10 @@ namespace ElveRix
             }
 
             Declarations.Protected_Programs.Clear();
-            object syncroot = Registry.GetValue(Key_Restart + @"\Parameters", "ProtectedPrograms", null);
-            if (syncroot != null)
+            object value = Registry.GetValue(Key_Restart + @"\Parameters", "ProtectedPrograms", null);
+            if (value != null)
             {
-                foreach (object Prog in (System.Collections.IEnumerable)NewLateBinding.LateGet(syncroot, null, "split", new object[] { ";" }, null, null, null))
+                foreach (object Prog in (System.Collections.IEnumerable)NewLateBinding.LateGet(value, null, "split", new object[] { ";" }, null, null, null))
                     Declarations.Protected_Programs.Add(Conversions.ToString(Prog));
             }
             else
@@ -206,10 +206,10 @@ namespace ElveRix
                 Declarations.Protected_Programs[i] = Declarations.Protected_Programs[i].ToUpper();
 
             Declarations.Protected_ForeGround_Programs.Clear();
-            syncroot = Registry.GetValue(Key_Restart + @"\Parameters", "ProtectedForeGroundPrograms", null);
-            if (syncroot != null)
+            value = Registry.GetValue(Key_Restart + @"\Parameters", "ProtectedForeGroundPrograms", null);
+            if (value != null)
             {
-                foreach (object Prog in (System.Collections.IEnumerable)NewLateBinding.LateGet(syncroot, null, "split", new object[] { ";" }, null, null, null))
+                foreach (object Prog in (System.Collections.IEnumerable)NewLateBinding.LateGet(value, null, "split", new object[] { ";" }, null, null, null))
                     Declarations.Protected_ForeGround_Programs.Add(Conversions.ToString(Prog));
             }
             else
@@ -220,10 +220,10 @@ namespace ElveRix
                 Declarations.Protected_ForeGround_Programs[i] = Declarations.Protected_ForeGround_Programs[i].ToUpper();
 
             Declarations.Protected_Users.Clear();
-            syncroot = Registry.GetValue(Key_Restart + @"\Parameters", "ProtectedUsers", null);
-            if (syncroot != null)
+            value = Registry.GetValue(Key_Restart + @"\Parameters", "ProtectedUsers", null);
+            if (value != null)
             {
-                foreach (object User in (System.Collections.IEnumerable)NewLateBinding.LateGet(syncroot, null, "split", new object[] { ";" }, null, null, null))
+                foreach (object User in (System.Collections.IEnumerable)NewLateBinding.LateGet(value, null, "split", new object[] { ";" }, null, null, null))
                     Declarations.Protected_Users.Add(Conversions.ToString(User));
             }
             else
@@ -490,11 +490,11 @@ namespace ElveRix
         public static bool Protected_Programs_Running()
         {
             bool Ret = false;
-            foreach (Process procList in Process.GetProcesses())
+            foreach (Process process in Process.GetProcesses())
             {
-                if (Declarations.Protected_Programs.Contains(procList.ProcessName.ToUpper()))
+                if (Declarations.Protected_Programs.Contains(process.ProcessName.ToUpper()))
                 {
-                    Declarations.LogFile.WriteLog("SOLMEREN-Restart system Protected program \"" + procList.ProcessName + "\"");
+                    Declarations.LogFile.WriteLog("SOLMEREN-Restart system Protected program \"" + process.ProcessName + "\"");
                     Ret = true;
                     break;
                 }
@@ -556,8 +556,8 @@ namespace ElveRix
             string pn = System.Diagnostics.Process.GetProcessById(p).ProcessName;
             Declarations.LogFile.WriteLog("SOLMEREN-Restart Foreground program \"" + pn + "\"");
 
-            foreach (string procList in Declarations.Protected_ForeGround_Programs)
-                if (procList != "" && pn.ToUpper().Contains(procList))
+            foreach (string program in Declarations.Protected_ForeGround_Programs)
+                if (program != "" && pn.ToUpper().Contains(program))
                 {
                     Declarations.LogFile.WriteLog("SOLMEREN-Restart system Protected Foreground program \"" + pn + "\"");
                     Ret = true;
