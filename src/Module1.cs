@@ -202,7 +202,7 @@ namespace ElveRix
             }
 
             if (!Declarations.Protected_Programs.Contains("SOLMEREN-Update".ToUpper())) { Declarations.Protected_Programs.Add("SOLMEREN-Update".ToUpper()); }
-            for (int i = 0, loopTo = Declarations.Protected_Programs.Count - 1; i <= loopTo; i++)
+            for (int i = 0; i < Declarations.Protected_Programs.Count; i++)
                 Declarations.Protected_Programs[i] = Declarations.Protected_Programs[i].ToUpper();
 
             Declarations.Protected_ForeGround_Programs.Clear();
@@ -216,7 +216,7 @@ namespace ElveRix
             {
                 Declarations.Protected_ForeGround_Programs.Clear();
             }
-            for (int i = 0, loopTo1 = Declarations.Protected_ForeGround_Programs.Count - 1; i <= loopTo1; i++)
+            for (int i = 0; i < Declarations.Protected_ForeGround_Programs.Count; i++)
                 Declarations.Protected_ForeGround_Programs[i] = Declarations.Protected_ForeGround_Programs[i].ToUpper();
 
             Declarations.Protected_Users.Clear();
@@ -230,7 +230,7 @@ namespace ElveRix
             {
                 Declarations.Protected_Users.Clear();
             }
-            for (int i = 0, loopTo2 = Declarations.Protected_Users.Count - 1; i <= loopTo2; i++)
+            for (int i = 0; i < Declarations.Protected_Users.Count; i++)
                 Declarations.Protected_Users[i] = Declarations.Protected_Users[i].ToUpper();
 
             Declarations.Wait_Minutes = Conversions.ToInteger(Registry.GetValue(Key_Restart + @"\Parameters", "Wait_Minutes", Declarations.Wait_Minutes) ?? Declarations.Wait_Minutes);
@@ -358,19 +358,16 @@ namespace ElveRix
         }
         public static bool Get_Reboot_Now_Flag()
         {
-            bool ret = Conversions.ToBoolean(MyProject.Computer.Registry.GetValue(Key_Restart + @"\Status", "Reboot Now", 0));
-            return ret;
+            return Conversions.ToBoolean(MyProject.Computer.Registry.GetValue(Key_Restart + @"\Status", "Reboot Now", 0));
         }
         public static bool Get_Reboot_Soon_Flag()
         {
-            bool ret = Conversions.ToBoolean(MyProject.Computer.Registry.GetValue(Key_Restart + @"\Status", "Reboot Soon", 0));
-            return ret;
+            return Conversions.ToBoolean(MyProject.Computer.Registry.GetValue(Key_Restart + @"\Status", "Reboot Soon", 0));
         }
 
         public static DateTime Get_Dialog_Time()
         {
-            DateTime ret = Conversions.ToDate(MyProject.Computer.Registry.GetValue(Key_Restart + @"\Status", "Dialog Time", null));
-            return ret;
+            return Conversions.ToDate(MyProject.Computer.Registry.GetValue(Key_Restart + @"\Status", "Dialog Time", null));
         }
 
         public static void Set_Dialog_Time()
@@ -440,7 +437,7 @@ namespace ElveRix
                     var hKey = TOOLS.Get_Reg_Handle(HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired", KEY_READ, false);
                     int buffSize = 65535;
                     string buff = Strings.Space(buffSize);
-                    int getValueRet = TOOLS.RegEnumValue((IntPtr)hKey, 0, ref buff, ref buffSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                    int getValueRet = TOOLS.RegEnumValue(hKey, 0, ref buff, ref buffSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                     if (getValueRet == 0) Reboot = buff;
                 }
 
@@ -458,7 +455,7 @@ namespace ElveRix
                     var hKey = TOOLS.Get_Reg_Handle(HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired", KEY_READ, true);
                     int buffSize = 65535;
                     string buff = Strings.Space(buffSize);
-                    int getValueRet = TOOLS.RegEnumValue((IntPtr)hKey, 0, ref buff, ref buffSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                    int getValueRet = TOOLS.RegEnumValue(hKey, 0, ref buff, ref buffSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                     if (getValueRet == 0) Reboot = buff;
                 }
 
@@ -470,7 +467,6 @@ namespace ElveRix
                 Reboot = "";
             }
             pending = (Reboot != "");
-            Reboot = null;
             return pending;
         }
 
@@ -515,7 +511,7 @@ namespace ElveRix
                         continue;
                     }
 
-                    var val = Conversions.ToString(Registry.GetValue(Conversions.ToString(Operators.ConcatenateObject(Operators.ConcatenateObject("HKEY_USERS\\", subkey), "\\Volatile Environment")), "USERNAME", null));
+                    var val = Conversions.ToString(Registry.GetValue("HKEY_USERS\\" + subkey + "\\Volatile Environment", "USERNAME", null));
                     if (!string.IsNullOrEmpty(val))
                         LoggedOn.Add(val.ToUpper());
                 }
@@ -548,12 +544,9 @@ namespace ElveRix
         {
             bool Ret = false;
 
-            int p = 0;
-            IntPtr pw = TOOLS.GetForegroundWindow();
-            IntPtr ptr = (IntPtr)p;
-            TOOLS.GetWindowThreadProcessId(pw, ref ptr);
-            p = (int)ptr;
-            string pn = System.Diagnostics.Process.GetProcessById(p).ProcessName;
+            IntPtr p = IntPtr.Zero;
+            TOOLS.GetWindowThreadProcessId(TOOLS.GetForegroundWindow(), ref p);
+            string pn = System.Diagnostics.Process.GetProcessById((int)p).ProcessName;
             Declarations.LogFile.WriteLog("SOLMEREN-Restart Foreground program \"" + pn + "\"");
 
             foreach (string program in Declarations.Protected_ForeGround_Programs)
