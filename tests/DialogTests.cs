@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ElveRix.Tests
 {
-    // J7 the restart dialog, J8 the restart, and the pending-reboot check the agent rests on.
+    // The restart dialog, the restart, and the pending-reboot check the agent rests on.
     [Collection("Display")]
     public class DialogTests : IDisposable
     {

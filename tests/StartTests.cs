@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ElveRix.Tests
 {
-    // J1 help, J4 licence, J5 settings, J10 log: what every start does.
+    // Help, licence, settings and log: what every start does.
     [Collection("Display")]
     public class StartTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ElveRix.Tests
 {
-    // J2 install, J3 uninstall, J6 the system agent, each run as the program runs.
+    // Install, uninstall and the system agent, each run as the program runs.
     [Collection("Display")]
     public class TaskTests
     {

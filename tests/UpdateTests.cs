@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ElveRix.Tests
 {
-    // J9: the update check against the update-server stand-in, which .ci/run starts with a newer
+    // The update check against the update-server stand-in, which .ci/run starts with a newer
     // version. In-process AutoUpdate stays off: an update would move the test's own files and end the process.
     public class UpdateTests
     {
