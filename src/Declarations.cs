@@ -18,7 +18,7 @@ namespace ElveRix
         /// </summary>
         public static int Protected_Seconds = 3 * 60;
 
-        public static int Wait_Minutes = 60;               // How long to wait beween restarts
+        public static int Wait_Minutes = 60;               // How long the system agent waits between checks
         public static int Postpone_Minutes = 240;         // How long to wait after postpone is pressed
 
         public static int Postpone_Count = 3;              // How MANY times you should be warned to restart before it automatically restarts
